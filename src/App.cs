@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace FileBasket;
+
+public partial class App : Application
+{
+}
