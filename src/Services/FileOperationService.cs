@@ -174,13 +174,6 @@ public static class FileOperationService
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
         progress.Report(new FileOperationProgress(sourceDirectory, 0, 0, totalBytes, 0));
 
-        // With zero total bytes, this reports completion and returns before the file loop.
-        if (totalBytes == 0)
-        {
-            progress.Report(new FileOperationProgress(sourceDirectory, 1, 0, 0, 0));
-            return;
-        }
-
         // Each file keeps its path relative to the source root, so root\a\b.txt goes to
         // destination\a\b.txt.
         foreach (var sourceFile in Directory.EnumerateFiles(sourceDirectory, "*", SearchOption.AllDirectories))
@@ -242,7 +235,9 @@ public static class FileOperationService
             reportBytesCopied(bytesRead);
         }
 
-        // Only the source's last-write time is carried over to the copy.
+        // Flushed first, or disposing the stream would write the buffered tail afterwards and
+        // reset the time. Only the source's last-write time is carried over to the copy.
+        await destinationStream.FlushAsync();
         File.SetLastWriteTime(destinationFile, File.GetLastWriteTime(sourceFile));
     }
 
